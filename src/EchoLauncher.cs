@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -18,7 +19,7 @@ internal static class EchoLauncher
     /// <summary>
     /// Files are fetched only from this feed, and redirects are refused in Download.
     /// </summary>
-    private const string Feed = "https://updates.example/downloads/";
+    private static readonly string Feed = ConfigurationManager.AppSettings["Feed"] ?? "https://updates.example/downloads/";
     private const int MaxPackage = 201326592;
     private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly string Active = Path.Combine(Root, "active.release");
