@@ -119,9 +119,8 @@ internal static class EchoLauncher
             string extracted = Path.Combine(stage, "app");
             using (ZipArchive zip = ZipFile.OpenRead(archive))
             {
-                // Entry lengths are the sizes the archive declares once unpacked; the total cap is
-                // four times MaxPackage.
-                if (zip.Entries.Count > 30000 || zip.Entries.Sum(e => e.Length) > 805306368) throw new InvalidDataException("Invalid archive");
+                // Entry lengths are the sizes the archive declares once unpacked.
+                if (zip.Entries.Count > 30000 || zip.Entries.Sum(e => e.Length) > 4L * MaxPackage) throw new InvalidDataException("Invalid archive");
                 zip.ExtractToDirectory(extracted);
             }
             if (!File.Exists(Path.Combine(extracted, "EchoRemote.exe")) || !File.Exists(Path.Combine(extracted, "librustdesk.dll"))) throw new InvalidDataException("Incomplete client");
